@@ -8,6 +8,9 @@ namespace SyveRel.API
         {
             get
             {
+                // O endereço informado na tela de login, quando há, vale sobre os fixos.
+                if (!string.IsNullOrEmpty(Properties.Settings.Default.URLApiPersonalizada))
+                    return Properties.Settings.Default.URLApiPersonalizada;
                 return Properties.Settings.Default.MeuDALDAREN == "1" ? _BaseUrlMeuDALDAREN : _BaseUrl;
             }
         }

@@ -150,6 +150,7 @@ namespace SyveRel.Views
             this.notifyIcon.BalloonTipTitle = "Assinador de NFe";
             this.notifyIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon.Icon")));
             this.notifyIcon.Text = "Assinador de NFe";
+            this.notifyIcon.Visible = true;
             this.notifyIcon.MouseDoubleClick += new System.Windows.Forms.MouseEventHandler(this.notifyIcon_MouseDoubleClick);
             // 
             // TelaInicial

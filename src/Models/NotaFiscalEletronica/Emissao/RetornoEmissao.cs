@@ -15,15 +15,16 @@ namespace SyveRel.Models.NotaFiscalEletronica.Emissao
         public TipoEmissao tipoEmissao { get; set; }
 
         /// <summary>
-        /// Emissao has no MDFe or CTe flag, so the caller passes both. Only IdDaldaren and
-        /// Contingencia come from the request, and tipoEmissao keeps its default.
+        /// Emissao has no MDFe or CTe flag, so the caller names the one that applies (isMDFe or
+        /// isCTE); both default to false for NF-e and NFC-e. Only IdDaldaren and Contingencia come
+        /// from the request, and tipoEmissao keeps its default.
         /// </summary>
-        public RetornoEmissao(Emissao emissao, bool ehMDFe, bool ehCTe)
+        public RetornoEmissao(Emissao emissao, bool isMDFe = false, bool isCTE = false)
         {
             IdDaldaren = emissao.IdDaldaren;
             Contingencia = emissao.Contingencia;
-            this.ehMDFe = ehMDFe;
-            this.ehCTE = ehCTe;
+            this.ehMDFe = isMDFe;
+            this.ehCTE = isCTE;
         }
     }
 }
