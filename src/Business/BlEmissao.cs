@@ -340,17 +340,18 @@ namespace SyveRel.Business
 
                 // Se a resposta for retorno de sucesso (autorizado) busca o retorno real da sefaz
                 if (retorno.RespostaEnvio.Contains("Autorizado o uso")) {
-                    // Checando retorno CStat
-                    if (retorno.RespostaEnvio.Contains("<cStat>100</cStat>"))
+                    // Checando retorno CStat na resposta da SEFAZ (XmlConsultaLote); RespostaEnvio
+                    // guarda só o texto "xMotivo (Cod: ...)" de EnviaCTe
+                    if (retorno.XmlConsultaLote.Contains("<cStat>100</cStat>"))
                     {
                         // Resgatando número do protocolo
                         var patternProt = @"<nProt[^>]*>(.*?)</nProt>";
 
-                        if (Regex.IsMatch(retorno.RespostaEnvio, patternProt))
+                        if (Regex.IsMatch(retorno.XmlConsultaLote, patternProt))
                         {
                             // Match.Value includes the nProt tags, so RemoveAllTags strips them
                             // down to the bare number.
-                            retorno.NumeroProtocolo = Regex.Match(retorno.RespostaEnvio, patternProt).Value.RemoveAllTags();
+                            retorno.NumeroProtocolo = Regex.Match(retorno.XmlConsultaLote, patternProt).Value.RemoveAllTags();
                         }
                     }
 
@@ -568,11 +569,11 @@ namespace SyveRel.Business
                     // Substring(8, 2) takes the two day digits of an ISO dhEmi value, which has
                     // the form yyyy-MM-ddThh:mm:ss. It throws if no dhEmi was found or the value
                     // is shorter than 10 characters. vNF is printed with two decimals and a dot
-                    // whatever the culture, so 12.5 becomes "12.50". This format string also
-                    // places NFCeToken as the last payload field, and the next line appends it
-                    // again before hashing.
+                    // whatever the culture, so 12.5 becomes "12.50". The last payload field is
+                    // the CSC id (NFCeCodigoToken), as in the online form; the CSC itself
+                    // (NFCeToken) is only appended before hashing.
                     vasInfNFCeSupl.AppendFormat("{0}|2|{1}|{2}|{3}|{4}|{5}", nfeId, configuracao.AmbienteEmissao, dhEmi.Substring(8, 2), vNF.ToString("0.00").Replace(",", "."),
-                        Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(digVal)).ToLower(), configuracao.NFCeToken);
+                        Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(digVal)).ToLower(), configuracao.NFCeCodigoToken);
 
 
                     var bytesConteudo = Encoding.UTF8.GetBytes(string.Format("{0}{1}", vasInfNFCeSupl.ToString(), configuracao.NFCeToken));
