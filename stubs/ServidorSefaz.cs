@@ -144,7 +144,7 @@ namespace SyveRel.Stubs
                 var modelo = chave.Length == 44 ? chave.Substring(20, 2) : "55";
                 protocolo.CStat = "100";
                 protocolo.XMotivo = "Autorizado o uso d" + (tipo == "NFe" && modelo == "65" ? "a NFC-e" : tipo == "NFe" ? "a NF-e" : "o " + tipo.Insert(tipo.Length - 1, "-"));
-                protocolo.NProt = Numero("1");
+                protocolo.NProt = Numero("13");
                 protocolo.SituacaoCStat = protocolo.CStat;
                 protocolo.SituacaoXMotivo = protocolo.XMotivo;
                 documentos[chave] = protocolo;
@@ -209,7 +209,7 @@ namespace SyveRel.Stubs
             var tpAmb = Valor(cte, "tpAmb");
             var p = Autorizar(cte, "infCte", "CTe");
             return "<retCTe versao=\"4.00\"" + Ns("cte") + ">" + E("tpAmb", tpAmb) + E("verAplic", VerAplic) + E("cStat", p.CStat) + E("xMotivo", p.XMotivo) +
-                Prot(p, "CTe", tpAmb) + "</retCTe>";
+                E("dhRecbto", p.DhRecbto) + Prot(p, "CTe", tpAmb) + "</retCTe>";
         }
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace SyveRel.Stubs
             {
                 cStat = "135";
                 xMotivo = "Evento registrado e vinculado a " + tipo;
-                nProt = Numero("1");
+                nProt = Numero("13");
                 if (tpEvento == "110111")
                 {
                     documento.SituacaoCStat = "101";
@@ -262,7 +262,7 @@ namespace SyveRel.Stubs
             var campos = string.Concat(new[] { "cUF", "ano", "CNPJ", "mod", "serie", "nNFIni", "nNFFin" }.Select(c => E(c, Valor(pedido, c))));
             return "<retInutNFe versao=\"" + pedido.GetAttribute("versao") + "\"" + Ns("nfe") + "><infInut>" + E("tpAmb", Valor(pedido, "tpAmb")) +
                 E("verAplic", VerAplic) + E("cStat", rejeicao == null ? "102" : "297") + E("xMotivo", rejeicao ?? "Inutilização de número homologado") +
-                campos + E("dhRecbto", Agora()) + E("nProt", rejeicao == null ? Numero("1") : null) + "</infInut></retInutNFe>";
+                campos + E("dhRecbto", Agora()) + E("nProt", rejeicao == null ? Numero("13") : null) + "</infInut></retInutNFe>";
         }
     }
 }

@@ -104,5 +104,51 @@ namespace SyveRel.Tests
         }
 
         public static Control Controle(Form janela, string nome) => janela.Controls.Find(nome, true).First();
+
+        /// <summary>
+        /// Põe um pedido na pasta de pendentes do ERP, como um usuário faria
+        /// </summary>
+        public static void Pedir(string tipo, string id, object campos)
+        {
+            var pedido = Newtonsoft.Json.Linq.JObject.FromObject(campos);
+            pedido["Tipo"] = tipo;
+            pedido["IdDaldaren"] = id;
+            pedido["CNPJEmissor"] = Cnpj;
+            File.WriteAllText(Path.Combine(Erp.PastaPendentes, id + ".json"), pedido.ToString());
+        }
+
+        /// <summary>
+        /// O retorno que o ERP guardou para o pedido
+        /// </summary>
+        public static Newtonsoft.Json.Linq.JObject Retorno(string grupo, string id) =>
+            Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Erp.PastaRetornos, grupo + "-" + id + ".json")));
+
+        /// <summary>
+        /// Chave de acesso de 44 dígitos do modelo e número dados, da empresa do certificado
+        /// </summary>
+        public static string Chave(string modelo, int numero) => "352612" + Cnpj + modelo + "001" + numero.ToString("D9") + "1" + "12345678" + "0";
+
+        public static string NFe(string chave, string tpEmis = "1") =>
+            "<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infNFe versao=\"4.00\" Id=\"NFe" + chave + "\"><ide><cUF>35</cUF><mod>" + chave.Substring(20, 2) +
+            "</mod><dhEmi>2026-12-14T10:00:00-03:00</dhEmi><tpEmis>" + tpEmis + "</tpEmis><tpAmb>2</tpAmb></ide><emit><CNPJ>" + Cnpj +
+            "</CNPJ></emit><dest><CPF>12345678909</CPF></dest><total><ICMSTot><vICMS>1.80</vICMS><vNF>12.50</vNF></ICMSTot></total></infNFe></NFe>";
+
+        public static string MDFe(string chave) =>
+            "<MDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\"><infMDFe versao=\"3.00\" Id=\"MDFe" + chave + "\"><ide><cUF>35</cUF><tpAmb>2</tpAmb><mod>58</mod></ide><emit><CNPJ>" +
+            Cnpj + "</CNPJ></emit></infMDFe></MDFe>";
+
+        public static string CTe(string chave) =>
+            "<CTe xmlns=\"http://www.portalfiscal.inf.br/cte\"><infCte versao=\"4.00\" Id=\"CTe" + chave + "\"><ide><cUF>35</cUF><tpAmb>2</tpAmb><mod>57</mod></ide><emit><CNPJ>" +
+            Cnpj + "</CNPJ></emit></infCte></CTe>";
+
+        /// <summary>
+        /// Um ciclo de emissão da TelaInicial; devolve as mensagens que a janela mostraria
+        /// </summary>
+        public static System.Collections.Generic.List<string> Emitir(Views.TelaInicial tela)
+        {
+            tela.WorkerMessages = new System.Collections.Generic.List<string>();
+            Assert.True(tela.EmitirDocumentosFiscais(Certificado()));
+            return tela.WorkerMessages;
+        }
     }
 }

@@ -206,10 +206,14 @@ namespace SyveRel.API
 
         private string ReadResponse(HttpWebRequest req)
         {
-            WebResponse response = req.GetResponse();
-            var reader = new StreamReader(response.GetResponseStream());
-            string responseFromServer = reader.ReadToEnd();
-            return responseFromServer;
+            // A resposta é fechada para devolver a conexão: sem isso o Mono não a libera e, a
+            // partir da terceira chamada ao mesmo servidor, as requisições esperam até o timeout.
+            using (WebResponse response = req.GetResponse())
+            {
+                var reader = new StreamReader(response.GetResponseStream());
+                string responseFromServer = reader.ReadToEnd();
+                return responseFromServer;
+            }
         }
 
         private void WriteRequest(HttpWebRequest httpWebRequest, string requestContent)
