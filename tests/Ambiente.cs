@@ -36,7 +36,7 @@ namespace SyveRel.Tests
             Erp.Iniciar();
         }
 
-        static int PortaLivre()
+        public static int PortaLivre()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
