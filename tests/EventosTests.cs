@@ -31,17 +31,26 @@ namespace SyveRel.Tests
             "<xServ>INUTILIZAR</xServ><cUF>35</cUF><ano>26</ano><CNPJ>" + Ambiente.Cnpj + "</CNPJ><mod>" + modelo + "</mod><serie>1</serie><nNFIni>10</nNFIni><nNFFin>20</nNFFin>" +
             "<xJust>Falha na numeracao do sistema</xJust></infInut></inutNFe>";
 
+        /// <summary>
+        /// Pede ao ERP a emissão de uma NF-e, um MDF-e e um CT-e, a partir do número dado
+        /// </summary>
+        static (string nfe, string mdfe, string cte) PedirEmissoes(int numero)
+        {
+            var nfe = Ambiente.Chave("55", numero);
+            var mdfe = Ambiente.Chave("58", numero + 1);
+            var cte = Ambiente.Chave("57", numero + 2);
+            Ambiente.Pedir("emissao", "nfe", new { NFeID = nfe, NumeroLote = 1, XMLNota = Ambiente.NFe(nfe) });
+            Ambiente.Pedir("emissaoMDFe", "mdfe", new { NFeID = mdfe, NumeroLote = 2, XMLNota = Ambiente.MDFe(mdfe) });
+            Ambiente.Pedir("emissaoCTe", "cte", new { NFeID = cte, NumeroLote = 3, XMLNota = Ambiente.CTe(cte) });
+            return (nfe, mdfe, cte);
+        }
+
         [Fact]
         public void CancelamentosDeNFeMDFeECTeEmitidosAntes()
         {
             Ambiente.Logar();
-            var nfe = Ambiente.Chave("55", 201);
-            var mdfe = Ambiente.Chave("58", 202);
-            var cte = Ambiente.Chave("57", 203);
+            var (nfe, mdfe, cte) = PedirEmissoes(201);
             var desconhecida = Ambiente.Chave("55", 299);
-            Ambiente.Pedir("emissao", "nfe", new { NFeID = nfe, NumeroLote = 1, XMLNota = Ambiente.NFe(nfe) });
-            Ambiente.Pedir("emissaoMDFe", "mdfe", new { NFeID = mdfe, NumeroLote = 2, XMLNota = Ambiente.MDFe(mdfe) });
-            Ambiente.Pedir("emissaoCTe", "cte", new { NFeID = cte, NumeroLote = 3, XMLNota = Ambiente.CTe(cte) });
             using (var tela = new TelaInicial())
             {
                 Assert.All(Ambiente.Emitir(tela), m => Assert.Contains("(Cod: 100)", m));
@@ -98,12 +107,7 @@ namespace SyveRel.Tests
         public void ConsultasDeNFeMDFeECTe()
         {
             Ambiente.Logar();
-            var nfe = Ambiente.Chave("55", 301);
-            var mdfe = Ambiente.Chave("58", 302);
-            var cte = Ambiente.Chave("57", 303);
-            Ambiente.Pedir("emissao", "nfe", new { NFeID = nfe, NumeroLote = 1, XMLNota = Ambiente.NFe(nfe) });
-            Ambiente.Pedir("emissaoMDFe", "mdfe", new { NFeID = mdfe, NumeroLote = 2, XMLNota = Ambiente.MDFe(mdfe) });
-            Ambiente.Pedir("emissaoCTe", "cte", new { NFeID = cte, NumeroLote = 3, XMLNota = Ambiente.CTe(cte) });
+            var (nfe, mdfe, cte) = PedirEmissoes(301);
             using (var tela = new TelaInicial())
             {
                 Ambiente.Emitir(tela);
