@@ -180,8 +180,9 @@ namespace SyveRel.Stubs
                 resposta["ConfiguracoesMDFe"] = new JArray(Configuracao(false, "MDFe"));
                 resposta["ConfiguracoesCTe"] = new JArray(Configuracao(false, "CTe"));
             }
+            var pendentes = LerPendentes();
             foreach (var fila in Filas.Where(f => f.rota == grupo))
-                resposta[fila.lista] = new JArray(LerPendentes().Where(p => (string)p.pedido["Tipo"] == fila.tipo).Select(p => p.pedido));
+                resposta[fila.lista] = new JArray(pendentes.Where(p => (string)p.pedido["Tipo"] == fila.tipo).Select(p => p.pedido));
             return resposta;
         }
 
