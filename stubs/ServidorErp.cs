@@ -3,6 +3,7 @@
 // usuários de dados/erp.json e entrega um token; as demais rotas exigem esse token. Os pedidos
 // pendentes são arquivos .json que o usuário põe na pasta "pendentes" (um pedido por arquivo, com
 // "Tipo" e os campos do modelo); cada retorno recebido fica em "retornos" e tira o pedido da fila.
+// Os tokens entregues ficam em "tokens.txt" na mesma pasta e valem depois que o substituto reinicia.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -21,6 +22,8 @@ namespace SyveRel.Stubs
         readonly JObject dados;
         readonly string enderecoSefaz;
         readonly ConcurrentDictionary<string, string> tokens = new ConcurrentDictionary<string, string>();
+
+        readonly string arquivoTokens;
 
         public string PastaPendentes { get; }
         public string PastaRetornos { get; }
@@ -42,6 +45,10 @@ namespace SyveRel.Stubs
             this.enderecoSefaz = enderecoSefaz;
             PastaPendentes = Directory.CreateDirectory(Path.Combine(pastaTrabalho, "pendentes")).FullName;
             PastaRetornos = Directory.CreateDirectory(Path.Combine(pastaTrabalho, "retornos")).FullName;
+            arquivoTokens = Path.Combine(pastaTrabalho, "tokens.txt");
+            if (File.Exists(arquivoTokens))
+                foreach (var linha in File.ReadAllLines(arquivoTokens).Select(l => l.Split('\t')).Where(l => l.Length == 2))
+                    tokens[linha[0]] = linha[1];
             listener.Prefixes.Add("http://127.0.0.1:" + porta + "/api/");
         }
 
@@ -110,6 +117,8 @@ namespace SyveRel.Stubs
 
             var token = Guid.NewGuid().ToString("N");
             tokens[token] = usuario;
+            lock (arquivoTokens)
+                File.AppendAllText(arquivoTokens, token + "\t" + usuario + Environment.NewLine);
             return (200, new JObject { ["Token"] = token, ["User"] = usuario, ["App"] = cadastro["App"] }.ToString());
         }
 
