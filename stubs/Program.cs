@@ -1,7 +1,6 @@
 // Inicia os substitutos da API do ERP e da SEFAZ em 127.0.0.1 (veja o README).
 // Uso: mono SyveRel.Stubs.exe [pasta de trabalho] [porta do ERP] [porta da SEFAZ]
 using System;
-using System.IO;
 using System.Threading;
 
 namespace SyveRel.Stubs
@@ -16,7 +15,7 @@ namespace SyveRel.Stubs
 
             var sefaz = new ServidorSefaz(portaSefaz);
             sefaz.Iniciar();
-            var erp = new ServidorErp(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados", "erp.json"), pasta, portaErp, "http://127.0.0.1:" + portaSefaz + "/sefaz/");
+            var erp = new ServidorErp(pasta, portaErp, portaSefaz);
             erp.Iniciar();
 
             Console.WriteLine("API do ERP: http://127.0.0.1:" + portaErp + "/api/ (pedidos em " + erp.PastaPendentes + ")");

@@ -39,10 +39,13 @@ namespace SyveRel.Stubs
             ("consulta", "consulta", "Consultas"), ("consulta", "consultaMDFe", "ConsultasMDFe"), ("consulta", "consultaCTe", "ConsultasCTe"),
         };
 
-        public ServidorErp(string arquivoDados, string pastaTrabalho, int porta, string enderecoSefaz)
+        /// <summary>
+        /// Com os dados de dados/erp.json, ao lado do executável, e a SEFAZ do substituto na porta portaSefaz
+        /// </summary>
+        public ServidorErp(string pastaTrabalho, int porta, int portaSefaz)
         {
-            dados = JObject.Parse(File.ReadAllText(arquivoDados));
-            this.enderecoSefaz = enderecoSefaz;
+            dados = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados", "erp.json")));
+            enderecoSefaz = "http://127.0.0.1:" + portaSefaz + "/sefaz/";
             PastaPendentes = Directory.CreateDirectory(Path.Combine(pastaTrabalho, "pendentes")).FullName;
             PastaRetornos = Directory.CreateDirectory(Path.Combine(pastaTrabalho, "retornos")).FullName;
             arquivoTokens = Path.Combine(pastaTrabalho, "tokens.txt");

@@ -32,7 +32,7 @@ namespace SyveRel.Tests
             Sefaz.Iniciar();
             var portaErp = PortaLivre();
             UrlApi = "http://127.0.0.1:" + portaErp + "/api/";
-            Erp = new ServidorErp(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados", "erp.json"), Pasta, portaErp, "http://127.0.0.1:" + portaSefaz + "/sefaz/");
+            Erp = new ServidorErp(Pasta, portaErp, portaSefaz);
             Erp.Iniciar();
         }
 

@@ -178,8 +178,7 @@ namespace SyveRel.Tests
             Ambiente.Logar();
             Properties.Settings.Default.IdentificacaoCertificado = Ambiente.Certificado().Subject;
             var porta = Ambiente.PortaLivre();
-            var erpSemSefaz = new Stubs.ServidorErp(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados", "erp.json"), Path.Combine(Ambiente.Pasta, "sem-sefaz"), porta,
-                "http://127.0.0.1:" + Ambiente.PortaLivre() + "/sefaz/");
+            var erpSemSefaz = new Stubs.ServidorErp(Path.Combine(Ambiente.Pasta, "sem-sefaz"), porta, Ambiente.PortaLivre());
             erpSemSefaz.Iniciar();
             var raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
             var pastaAnterior = Environment.CurrentDirectory;
