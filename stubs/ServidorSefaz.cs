@@ -2,7 +2,7 @@
 // pedido a partir do próprio pedido: confere a assinatura XML com o certificado que ela traz
 // (SignedXml), tira a chave do Id do elemento assinado, entrega números de recibo e de protocolo e
 // os guarda para as consultas seguintes; assinatura que não confere, recibo ou chave desconhecidos
-// são rejeitados com cStat e xMotivo próprios. As respostas seguem a forma que
+// são rejeitados com cStat e xMotivo próprios; um SOAPAction de outro serviço é recusado. As respostas seguem a forma que
 // WebServerComunication lê por posição: Envelope, Body, o elemento de resultado e o ret... dentro.
 using System;
 using System.Collections.Concurrent;
@@ -40,6 +40,22 @@ namespace SyveRel.Stubs
         readonly ConcurrentDictionary<string, List<Protocolo>> lotes = new ConcurrentDictionary<string, List<Protocolo>>();
         long sequencia;
 
+        /// <summary>
+        /// Operação (SOAPAction) de cada serviço, nos layouts 3.10 e 4.00: o servidor despacha por
+        /// ela, e a de outro serviço é recusada
+        /// </summary>
+        static readonly Dictionary<string, string[]> Operacoes = new Dictionary<string, string[]>
+        {
+            ["consStatServ"] = new[] { "/nfeStatusServicoNF2", "/NFeStatusServico4" },
+            ["enviNFe"] = new[] { "/nfeAutorizacaoLote", "/NFeAutorizacao4" },
+            ["consReciNFe"] = new[] { "/nfeRetAutorizacaoLote", "/NFeRetAutorizacao4" },
+            ["consSitNFe"] = new[] { "/nfeConsultaNF2", "/NFeConsultaProtocolo4" },
+            ["envEvento"] = new[] { "/nfeRecepcaoEvento", "/NFeRecepcaoEvento4" },
+            ["inutNFe"] = new[] { "/nfeInutilizacaoNF2", "/NFeInutilizacao4" },
+            ["CTe"] = new[] { "/CteRecepcaoCT" },
+            ["consSitCTe"] = new[] { "/CteConsultaCT" },
+        };
+
         public ServidorSefaz(int porta)
         {
             listener.Prefixes.Add("http://127.0.0.1:" + porta + "/sefaz/");
@@ -60,6 +76,9 @@ namespace SyveRel.Stubs
             var body = envelope.DocumentElement.ChildNodes.OfType<XmlElement>().First(e => e.LocalName == "Body");
             var dadosMsg = body.ChildNodes.OfType<XmlElement>().First();
             var pedido = dadosMsg.ChildNodes.OfType<XmlElement>().FirstOrDefault() ?? Descompactar(dadosMsg.InnerText);
+            var acao = req.Headers["SOAPAction"];
+            if (acao != null && !(Operacoes.TryGetValue(pedido.LocalName, out var operacoes) && operacoes.Contains(acao.Trim('"'))))
+                return (500, "SOAPAction " + acao + " não é operação do serviço de " + pedido.LocalName);
 
             string ret;
             switch (pedido.LocalName)

@@ -84,6 +84,24 @@ namespace SyveRel.Tests
             Assert.Contains("<retEventoCTe", (string)retornoCTe["XmlResposta"]);
         }
 
+        /// <summary>
+        /// Em Pernambuco (cUF 26), no layout 3.10, o evento vai com o SOAPAction da recepção de
+        /// eventos, pelo qual o servidor o despacha
+        /// </summary>
+        [Fact]
+        public void EventoDaNFeEmPernambucoNoLayout310()
+        {
+            Ambiente.Logar();
+            var config = API.APIComunication.GetInstance().getConfiguracao(Ambiente.Cnpj).ConfiguracoesNFe[0];
+            config.CodigoUF = "26";
+            config.Versao = "3.10";
+            var chave = Ambiente.Chave("55", 401);
+            var retorno = new Business.BlEvento().EmitirEvento(new Business.WebServerComunication(Ambiente.Certificado(), config), Ambiente.Certificado(),
+                new Models.NotaFiscalEletronica.Evento.Evento { NFeID = chave, TipoEvento = "Cancelamento", NumeroLote = 1, XML = EnvEvento(chave) });
+
+            Assert.StartsWith("Lote de Evento Processado (Cod: 128)", retorno.RespostaEnvio);
+        }
+
         [Fact]
         public void InutilizacoesDeNFeENFCe()
         {

@@ -111,7 +111,7 @@ namespace SyveRel.Tests
             Assert.Equal("NFe " + Chave + " (Cod: 100) Autorizado", bl.GetResultadoEmissaoFromXmlLote(Retorno(loteSemProt, nota), 1));
             Assert.Equal("Erro de conexão", bl.GetResultadoEmissaoFromXmlLote(Retorno(loteSemProt, null, "Erro de conexão"), 1));
             Assert.Equal("Assinatura inválida", bl.GetResultadoEmissaoFromXmlLote(Retorno(null, null, "Assinatura inválida"), 1));
-            Assert.Equal("", bl.GetResultadoEmissaoFromXmlLote(Retorno(null, notaSemProt), 1));
+            Assert.Equal("Lote 1 Não consta (Cod: 217)", bl.GetResultadoEmissaoFromXmlLote(Retorno(null, notaSemProt), 1));
         }
 
         [Fact]
@@ -124,6 +124,8 @@ namespace SyveRel.Tests
 
             Assert.Equal("MDFe " + Chave + " (Cod: 100) Autorizado o uso do MDF-e", bl.GetResultadoEmissaoFromXmlLoteMDFe(Retorno(loteMDFe, null), 1));
             Assert.Equal("Falha", bl.GetResultadoEmissaoFromXmlLoteMDFe(Retorno(null, null, "Falha"), 1));
+            Assert.Equal("Lote 2 Não consta (Cod: 217)", bl.GetResultadoEmissaoFromXmlLoteMDFe(Retorno(null, Envelope("<retConsSitMDFe><cStat>217</cStat><xMotivo>Não consta</xMotivo></retConsSitMDFe>")), 2));
+            Assert.Equal("CTe Não consta (Cod: 217)", bl.GetResultadoEmissaoFromXmlCTe(Retorno(null, Envelope("<retConsSitCTe><cStat>217</cStat><xMotivo>Não consta</xMotivo></retConsSitCTe>"))));
             Assert.Equal("CTe " + Chave + " (Cod: 100) Autorizado o uso do CT-e", bl.GetResultadoEmissaoFromXmlCTe(retornoCTe));
             Assert.DoesNotContain("\n", retornoCTe.XmlConsultaLote);
         }

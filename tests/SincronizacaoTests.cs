@@ -165,6 +165,50 @@ namespace SyveRel.Tests
             }
         }
 
+        /// <summary>
+        /// Com um ciclo em andamento (o ERP ainda não respondeu): escolher de novo o certificado não
+        /// religa o temporizador, cancelar o seletor mantém o certificado em uso, e depois do logout
+        /// o fim do ciclo deixa o temporizador parado
+        /// </summary>
+        [Fact]
+        public void CicloEmAndamentoComCertificadoELogoutPeloMenu()
+        {
+            Ambiente.Logar();
+            Properties.Settings.Default.IdentificacaoCertificado = Ambiente.Certificado().Subject;
+            var erpMudo = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            erpMudo.Start();
+            using (var tela = new TelaInicial())
+            {
+                Ambiente.Chamar(tela, "iniciar", null, EventArgs.Empty);
+                var sincronizador = (Timer)Ambiente.Campo(tela, "sincronizador");
+                Properties.Settings.Default.URLApiPersonalizada = "http://127.0.0.1:" + ((System.Net.IPEndPoint)erpMudo.LocalEndpoint).Port + "/api/";
+                Ambiente.Chamar(tela, "sincronizar", null, EventArgs.Empty);
+                Assert.True(System.Threading.SpinWait.SpinUntil(erpMudo.Pending, 10000));
+                Properties.Settings.Default.URLApiPersonalizada = Ambiente.UrlApi;
+
+                foreach (var botao in new[] { "btnOk", "btnCancelar" })
+                    Ambiente.ComJanelas(() => Ambiente.Chamar(tela, "selecionarCertificadoToolStripMenuItem_Click", null, EventArgs.Empty), janela =>
+                    {
+                        if (janela.Name == "SeletorCertificado")
+                            ((Button)Ambiente.Controle(janela, botao)).PerformClick();
+                        else
+                            janela.DialogResult = DialogResult.OK;
+                        return true;
+                    });
+                Assert.False(sincronizador.Enabled);
+                Assert.Equal(Ambiente.Certificado().Thumbprint, ((System.Security.Cryptography.X509Certificates.X509Certificate2)Ambiente.Campo(tela, "certificado")).Thumbprint);
+
+                Ambiente.Chamar(tela, "loginDALDARENToolStripMenuItem_Click", null, EventArgs.Empty);
+                erpMudo.Stop();
+                var limite = DateTime.Now.AddSeconds(30);
+                while ((bool)Ambiente.Campo(tela, "cicloEmAndamento") && DateTime.Now < limite)
+                    Application.DoEvents();
+
+                Assert.False((bool)Ambiente.Campo(tela, "cicloEmAndamento"));
+                Assert.False(sincronizador.Enabled);
+            }
+        }
+
         static RegistryKey ChaveRun() => Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
 
         /// <summary>

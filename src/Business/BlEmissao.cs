@@ -687,6 +687,7 @@ namespace SyveRel.Business
                                 break;
                         }
                     }
+                    resultado = resultadoNota;
                 }
             }
             else
@@ -694,8 +695,8 @@ namespace SyveRel.Business
                 return retorno.RespostaEnvio;
             }
 
-            // The result is empty when a note query exists but holds no protNFe.
-            return string.Empty;
+            // A note query without protNFe gives its own status text, "Lote 7 <reason> (Cod: 217)".
+            return resultado;
         }
         public string GetResultadoEmissaoFromXmlLoteMDFe(RetornoEmissao retorno, int numeroLote)
         {
@@ -777,6 +778,7 @@ namespace SyveRel.Business
                                 break;
                         }
                     }
+                    resultado = resultadoNota;
                 }
             }
             else
@@ -784,7 +786,7 @@ namespace SyveRel.Business
                 return retorno.RespostaEnvio;
             }
 
-            return string.Empty;
+            return resultado;
         }
 
         public string GetResultadoEmissaoFromXmlCTe(RetornoEmissao retorno)
@@ -871,6 +873,7 @@ namespace SyveRel.Business
                                 break;
                         }
                     }
+                    resultado = resultadoNota;
                 }
             }
             else
@@ -878,7 +881,7 @@ namespace SyveRel.Business
                 return retorno.RespostaEnvio;
             }
 
-            return string.Empty;
+            return resultado;
         }
 
         /// <summary>

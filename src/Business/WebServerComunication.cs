@@ -510,7 +510,7 @@ namespace SyveRel.Business
             if (config.CodigoUF == "26" && !config.WsRecepcaoLote.Contains("sefazvirtual.rs"))
             {
                 if (config.Versao == "3.10")
-                    webRequest.Headers.Add("SOAPAction", "/nfeRecepcaoLote2");
+                    webRequest.Headers.Add("SOAPAction", "/nfeRecepcaoEvento");
                 else if (config.Versao == "4.00")
                     webRequest.Headers.Add("SOAPAction", "/NFeRecepcaoEvento4");
             }
@@ -575,7 +575,7 @@ namespace SyveRel.Business
                                                  | SecurityProtocolType.Tls11
                                                  | SecurityProtocolType.Tls12;
 
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(config.WsRecepcaoEvento);
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(urlWS);
             // The SOAPAction header is set unconditionally here, unlike the other NFe calls.
             webRequest.Headers.Add("SOAPAction", "/nfeDownloadNF");
 

@@ -16,6 +16,10 @@ namespace SyveRel.Views
         Timer iniciador;
         Timer sincronizador;
         X509Certificate2 certificado;
+        // A sincronização está ligada (de StartSincronizacao até StopSincronizacao); durante um
+        // ciclo o temporizador fica parado, e é o fim do ciclo que o religa se ela seguir ligada.
+        bool sincronizacaoAtiva;
+        bool cicloEmAndamento;
         public List<string> WorkerMessages;
         public TelaInicial()
         {
@@ -236,26 +240,30 @@ namespace SyveRel.Views
 
         private bool EfetuarLoginDaldaren()
         {
-            TelaLogin tl = new TelaLogin();
-
-            var result = tl.ShowDialog(this);
-            if (result == DialogResult.OK)
-                return true;
-            else
+            using (TelaLogin tl = new TelaLogin())
             {
-                MessageBox.Show("É necessário efetuar login no ERP para habilitar a sincronização.");
-                return false;
+                var result = tl.ShowDialog(this);
+                if (result == DialogResult.OK)
+                    return true;
+                else
+                {
+                    MessageBox.Show("É necessário efetuar login no ERP para habilitar a sincronização.");
+                    return false;
+                }
             }
         }
 
         private void selecionarCertificadoToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            certificado = this.SelecionaCertificado("");
+            // O certificado em uso só é trocado pelo escolhido quando este é válido; cancelar o
+            // seletor deixa a sincronização seguir com o anterior.
+            var certificadoEscolhido = this.SelecionaCertificado("");
             string msgCertificadoValido = string.Empty;
-            var certificadoValidado = Utils.Utils.ValidaCertificado(this.certificado, out msgCertificadoValido);
+            var certificadoValidado = Utils.Utils.ValidaCertificado(certificadoEscolhido, out msgCertificadoValido);
 
             if (certificadoValidado)
             {
+                certificado = certificadoEscolhido;
                 Properties.Settings.Default.IdentificacaoCertificado = this.certificado.Subject;
                 Properties.Settings.Default.Save();
                 ConsoleWriteLine(msgCertificadoValido);
@@ -318,20 +326,24 @@ namespace SyveRel.Views
                     ConsoleWriteLine("Não Foi Possível Instalar a Cadeia de Certificados da Sefaz");
             }
 
-            // The timer starts only while logged in; the Enabled test keeps a second start from
-            // being logged or doubling work when the certificate is chosen again.
-            if (!sincronizador.Enabled && !string.IsNullOrEmpty(Properties.Settings.Default.APIToken))
+            // The timer starts only while logged in; the active flag keeps a second start from
+            // doubling work when the certificate is chosen again, and a cycle in progress restarts
+            // the timer itself when it ends, so a start in the middle of one does not overlap it.
+            if (!sincronizacaoAtiva && !string.IsNullOrEmpty(Properties.Settings.Default.APIToken))
             {
-                sincronizador.Start();
+                sincronizacaoAtiva = true;
+                if (!cicloEmAndamento)
+                    sincronizador.Start();
             }
             ConsoleWriteLine("Sincronização Iniciada");
         }
 
         private void StopSincronizacao()
         {
-            if (sincronizador.Enabled)
+            if (sincronizacaoAtiva)
             {
                 ConsoleWriteLine("Sincronização de NF-es pausada.");
+                sincronizacaoAtiva = false;
                 sincronizador.Stop();
             }
         }
@@ -344,6 +356,7 @@ namespace SyveRel.Views
             // RunWorkerCompleted, so two cycles never overlap even when one cycle takes longer
             // than the 10 second interval.
             sincronizador.Stop();
+            cicloEmAndamento = true;
             // The cycle runs on a BackgroundWorker so the UI thread stays responsive while
             // documents are sent; DoWork runs off the UI thread, so it only appends to
             // WorkerMessages and never touches controls directly.
@@ -386,9 +399,11 @@ namespace SyveRel.Views
                 }
                 // Restarting here, after the messages are printed, is what makes the interval
                 // count from the end of one cycle rather than from its start. An exception
-                // escaping DoWork is caught inside it, so this handler always runs and the timer
-                // always resumes.
-                sincronizador.Start();
+                // escaping DoWork is caught inside it, so this handler always runs, and the timer
+                // resumes unless the sync was stopped (logout) while the cycle ran.
+                cicloEmAndamento = false;
+                if (sincronizacaoAtiva)
+                    sincronizador.Start();
             };
 
             worker.RunWorkerAsync();
