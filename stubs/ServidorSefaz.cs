@@ -2,8 +2,9 @@
 // pedido a partir do próprio pedido: confere a assinatura XML com o certificado que ela traz
 // (SignedXml), tira a chave do Id do elemento assinado, entrega números de recibo e de protocolo e
 // os guarda para as consultas seguintes; assinatura que não confere, recibo ou chave desconhecidos
-// são rejeitados com cStat e xMotivo próprios; um SOAPAction de outro serviço é recusado. As respostas seguem a forma que
-// WebServerComunication lê por posição: Envelope, Body, o elemento de resultado e o ret... dentro.
+// são rejeitados com cStat e xMotivo próprios, e um SOAPAction de outro serviço é recusado. As
+// respostas seguem a forma que WebServerComunication lê por posição: Envelope, Body, o elemento de
+// resultado e o ret... dentro.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
