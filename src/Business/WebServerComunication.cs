@@ -750,17 +750,18 @@ namespace SyveRel.Business
         {
             string namespace_dados = "http://www.portalfiscal.inf.br/nfe/wsdl/";
             string[] temp = url.Split('/');
-            // url2 is cleaned below; url3 keeps the raw segment to read the query part.
-            string url2 = temp[temp.Count() - 1];
-            string url3 = temp[temp.Count() - 1];
+            // servico is cleaned below; ultimoSegmento keeps the raw segment to read the query
+            // part.
+            string servico = temp[temp.Count() - 1];
+            string ultimoSegmento = temp[temp.Count() - 1];
             // ".../NFeAutorizacao4.asmx" gives "NFeAutorizacao4" with its casing kept.
-            url2 = url2.Replace(".asmx", string.Empty).Split('?')[0];
-            string[] eReadlmsWSFinal = url3.Split('?');
+            servico = servico.Replace(".asmx", string.Empty).Split('?')[0];
+            string[] partesSegmento = ultimoSegmento.Split('?');
             // When the last segment has exactly one "?", the text after it becomes the namespace
             // suffix instead, e.g. "Servico.asmx?NFeAutorizacao4" gives "NFeAutorizacao4".
-            if (eReadlmsWSFinal.Length == 2)
-                url2 = eReadlmsWSFinal[1];
-            return namespace_dados + url2;
+            if (partesSegmento.Length == 2)
+                servico = partesSegmento[1];
+            return namespace_dados + servico;
         }
 
         /// <summary>
@@ -1174,15 +1175,15 @@ namespace SyveRel.Business
             // Same rule as NovoGetNamespaceDados but under the mdfe wsdl base.
             string namespace_dados = "http://www.portalfiscal.inf.br/mdfe/wsdl/";
             string[] temp = url.Split('/');
-            string url2 = temp[temp.Count() - 1];
-            string url3 = temp[temp.Count() - 1];
-            url2 = url2.Replace(".asmx", string.Empty).Split('?')[0];
-            string[] eReadlmsWSFinal = url3.Split('?');
+            string servico = temp[temp.Count() - 1];
+            string ultimoSegmento = temp[temp.Count() - 1];
+            servico = servico.Replace(".asmx", string.Empty).Split('?')[0];
+            string[] partesSegmento = ultimoSegmento.Split('?');
             // Exactly one "?" makes the query text the suffix, e.g. "Servico.asmx?MDFeRecepcao"
             // gives "MDFeRecepcao".
-            if (eReadlmsWSFinal.Length == 2)
-                url2 = eReadlmsWSFinal[1];
-            return namespace_dados + url2;
+            if (partesSegmento.Length == 2)
+                servico = partesSegmento[1];
+            return namespace_dados + servico;
         }
 
         /// <summary>
@@ -1392,7 +1393,7 @@ namespace SyveRel.Business
 
         public string RecepcaoEventoCTe(string consulta, string CTeEvento, string CTeID)
         {
-            const String LINK_ler_ws_stats_rjgov = "http://www.portalfiscal.inf.br/cte/wsdl/CTeRecepcaoEventoV4";
+            const String namespaceEventoCTe = "http://www.portalfiscal.inf.br/cte/wsdl/CTeRecepcaoEventoV4";
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                  | SecurityProtocolType.Tls11
                                                  | SecurityProtocolType.Tls12;
@@ -1400,7 +1401,7 @@ namespace SyveRel.Business
 
             // Uses the NFe envelope builder with EhNFe false, giving cteDadosMsg without
             // compression; line breaks are removed from the whole envelope before sending.
-            sendRequisition(webRequest, GeraSoapEnvelope(LINK_ler_ws_stats_rjgov, "4.00", consulta, false).Trim().Replace(Environment.NewLine, String.Empty));
+            sendRequisition(webRequest, GeraSoapEnvelope(namespaceEventoCTe, "4.00", consulta, false).Trim().Replace(Environment.NewLine, String.Empty));
             // Obtem a resposta da requisição
             var soapResult = getSoapResponse(webRequest);
 
