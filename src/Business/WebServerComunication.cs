@@ -111,8 +111,6 @@ namespace SyveRel.Business
                 // make the body invalid XML.
                 envelope.Append("</enviNFe>");
 
-                string xmldoc = envelope.ToString().Trim();
-
                 // SecurityProtocol is process-wide, so this setting also applies to every other
                 // connection the program opens afterwards.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
@@ -335,8 +333,7 @@ namespace SyveRel.Business
         {
             try
             {
-                // This first value is always replaced by the branch below.
-                var Nfenamespace = GetNamespaceDados(config.WsConsultaNFe);
+                var Nfenamespace = string.Empty;
 
                 if (config.Versao != "4.00")
                     Nfenamespace = GetNamespaceDados(config.WsConsultaNFe);
@@ -394,8 +391,7 @@ namespace SyveRel.Business
         {
             try
             {
-                // This first value is always replaced by the branch below.
-                var Nfenamespace = GetNamespaceDados(config.WsStatusServico);
+                var Nfenamespace = string.Empty;
 
                 if (config.Versao != "4.00")
                     Nfenamespace = GetNamespaceDados(config.WsStatusServico);
@@ -485,8 +481,7 @@ namespace SyveRel.Business
         /// <returns>Retorno da mensagem da Sefaz</returns>
         public string RecepcaoEventoNFe(string consulta, int lote)
         {
-            // This first value is always replaced by the branch below.
-            var Nfenamespace = GetNamespaceDados(config.WsRecepcaoEvento);
+            var Nfenamespace = string.Empty;
 
             if (config.Versao != "4.00")
                 Nfenamespace = GetNamespaceDados(config.WsRecepcaoEvento);
@@ -516,7 +511,7 @@ namespace SyveRel.Business
             }
 
             // The event XML is sent as given; the lote argument is not used in the request.
-            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, consulta.ToString(), true));
+            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, consulta, true));
             // Obtem a resposta da requisição
             var soapResult = getSoapResponse(webRequest);
 
@@ -568,8 +563,6 @@ namespace SyveRel.Business
             var Nfenamespace = GetNamespaceDados(urlWS);
 
             var versao = config.Versao;
-            if (versao.Equals("3.10"))
-                versao = "3.10";
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                  | SecurityProtocolType.Tls11
@@ -579,7 +572,7 @@ namespace SyveRel.Business
             // The SOAPAction header is set unconditionally here, unlike the other NFe calls.
             webRequest.Headers.Add("SOAPAction", "/nfeDownloadNF");
 
-            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, consulta.ToString(), true));
+            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, consulta, true));
 
             var soapResult = getSoapResponse(webRequest);
             return soapResult;
@@ -618,7 +611,7 @@ namespace SyveRel.Business
 
             // The inutilization XML is expected already signed; it is embedded unchanged in the
             // body.
-            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, xml.ToString(), true));
+            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, xml, true));
             // Obtem a resposta da requisição
             var soapResult = getSoapResponse(webRequest);
 
@@ -672,7 +665,7 @@ namespace SyveRel.Business
                     webRequest.Headers.Add("SOAPAction", "/NFeInutilizacao4");
             }
 
-            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, xml.ToString(), true));
+            sendRequisition(webRequest, GeraSoapEnvelope(Nfenamespace, versao, xml, true));
             // Obtem a resposta da requisição
             var soapResult = getSoapResponse(webRequest);
 
@@ -943,7 +936,6 @@ namespace SyveRel.Business
             // As in EnviaNFe, every failure is returned as a message string instead of thrown.
             try
             {
-                var versao = config.Versao;
                 string namespace_dados = string.Empty;
 
                 namespace_dados = GetNamespaceDados_MDfe(config.wsRecepcaoLoteMDFe);
@@ -958,8 +950,6 @@ namespace SyveRel.Business
                 envelope.Append(mdfeXML.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", string.Empty));
 
                 envelope.Append("</enviMDFe>");
-
-                string xmldoc = envelope.ToString().Trim();
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                      | SecurityProtocolType.Tls11
@@ -1042,7 +1032,6 @@ namespace SyveRel.Business
         {
             try
             {
-                var versao = config.Versao;
                 string namespace_dados = string.Empty;
                 // MDF-e uses the URL suffix or file name rule under the mdfe namespace.
                 namespace_dados = GetNamespaceDados_MDfe(config.wsRetornoRecepcaoLoteMDFe);
@@ -1080,8 +1069,6 @@ namespace SyveRel.Business
             {
                 var namespace_dados = GetNamespaceDados_MDfe(config.wsConsultaMDFe);
 
-                var versao = config.Versao;
-
                 StringBuilder envelope = new StringBuilder();
                 envelope.AppendFormat("<consSitMDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\" versao=\"" + config.Versao + "\" >");
                 envelope.AppendFormat("<tpAmb>{0}</tpAmb>", config.AmbienteEmissao);
@@ -1117,15 +1104,13 @@ namespace SyveRel.Business
         {
             var namespace_dados = GetNamespaceDados_MDfe(config.wsRecepcaoEventoMDFe);
 
-            var versao = config.Versao;
-
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                  | SecurityProtocolType.Tls11
                                                  | SecurityProtocolType.Tls12;
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(config.wsRecepcaoEventoMDFe);
 
             // The lote argument is not used; the event XML goes as given.
-            sendRequisition(webRequest, GeraSoapEnvelope_MDFe(namespace_dados, config.Versao, consulta.ToString()));
+            sendRequisition(webRequest, GeraSoapEnvelope_MDFe(namespace_dados, config.Versao, consulta));
 
             // Obtem a resposta da requisição
             var soapResult = getSoapResponse(webRequest);
