@@ -310,7 +310,6 @@ namespace SyveRel.Business
         {
             //Cria o objeto do retorno da autorização.
             var retorno = new RetornoEmissao(emissao, isCTE: true);
-            var tentativas = 0;
 
             try
             {
@@ -360,9 +359,6 @@ namespace SyveRel.Business
                     responseXML.LoadXml(retorno.XmlConsultaLote);
 
                     var responseElement = responseXML.LastChild.LastChild.FirstChild;
-
-                    responseXML.LoadXml(retorno.XmlConsultaLote);
-                    responseElement = responseXML.LastChild.LastChild.FirstChild;
 
                     foreach (XmlNode item in responseElement.FirstChild.ChildNodes)
                     {
@@ -479,18 +475,18 @@ namespace SyveRel.Business
                     double.TryParse(Regex.Match(totalXml, xml_vST).Value.RemoveAllTags().Replace(".", ","), out vST);
             }
 
-            var vasInfNFCeSupl = new StringBuilder();
+            var parametrosQrCode = new StringBuilder();
             var vConteudo = new StringBuilder();
 
             if (versaoQRCode == VersaoQRCode.v1_00)
             {
-                vasInfNFCeSupl.AppendFormat("chNFe={0}", nfeId);
-                vasInfNFCeSupl.Append("&nVersao=100");
-                vasInfNFCeSupl.AppendFormat("&tpAmb={0}", configuracao.AmbienteEmissao);
+                parametrosQrCode.AppendFormat("chNFe={0}", nfeId);
+                parametrosQrCode.Append("&nVersao=100");
+                parametrosQrCode.AppendFormat("&tpAmb={0}", configuracao.AmbienteEmissao);
 
                 // Punctuation is stripped from the recipient document before it is used as cDest.
                 if (!string.IsNullOrEmpty(doc))
-                    vasInfNFCeSupl.AppendFormat("&cDest={0}", doc.FormatSemCaracteres());
+                    parametrosQrCode.AppendFormat("&cDest={0}", doc.FormatSemCaracteres());
 
                 var emiPattern = @"<dhEmi[^>]*>(.*?)</dhEmi>";
 
@@ -498,27 +494,27 @@ namespace SyveRel.Business
 
                 // dhEmi and digVal are put in the query as lowercase hex of their UTF-8 bytes, so
                 // "A" becomes "41".
-                vasInfNFCeSupl.AppendFormat("&dhEmi={0}", Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(dhEmi)).ToLower());
-                vasInfNFCeSupl.AppendFormat("&vNF={0}", vNF.FormatNumber());
-                vasInfNFCeSupl.AppendFormat("&vICMS={0}", vIcms.FormatNumber());
-                vasInfNFCeSupl.AppendFormat("&digVal={0}", Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(digVal)).ToLower());
+                parametrosQrCode.AppendFormat("&dhEmi={0}", Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(dhEmi)).ToLower());
+                parametrosQrCode.AppendFormat("&vNF={0}", vNF.FormatNumber());
+                parametrosQrCode.AppendFormat("&vICMS={0}", vIcms.FormatNumber());
+                parametrosQrCode.AppendFormat("&digVal={0}", Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(digVal)).ToLower());
 
 
                 // The hash input is the query string, then cIdToken followed directly by
                 // NFCeToken. The URL at the next step repeats cIdToken but leaves the token out,
                 // so the token only affects the hash. Both places must pad NFCeCodigoToken the
                 // same way, or the hash will not match the URL.
-                var bytesConteudo = Encoding.UTF8.GetBytes(vasInfNFCeSupl.ToString() + string.Format("&cIdToken={0}{1}", configuracao.NFCeCodigoToken.CompleteLength("0", 6, true), configuracao.NFCeToken));
+                var bytesConteudo = Encoding.UTF8.GetBytes(parametrosQrCode.ToString() + string.Format("&cIdToken={0}{1}", configuracao.NFCeCodigoToken.CompleteLength("0", 6, true), configuracao.NFCeToken));
 
 
                 var csp = System.Security.Cryptography.SHA1.Create();
 
-                var cHasQrCode = Utils.Utils.ToHexadecimalString(csp.ComputeHash(bytesConteudo));
+                var cHashQrCode = Utils.Utils.ToHexadecimalString(csp.ComputeHash(bytesConteudo));
 
 
                 // The hash is uppercased here, while dhEmi and digVal were lowercased above.
                 // Changing the case of any piece changes the string the hash was computed over.
-                var cUrlQrCode = configuracao.WsConsultaNFCe + vasInfNFCeSupl.ToString() + "&cIdToken=" + configuracao.NFCeCodigoToken.CompleteLength("0", 6, true) + "&cHashQRCode=" + cHasQrCode.ToUpper();
+                var cUrlQrCode = configuracao.WsConsultaNFCe + parametrosQrCode.ToString() + "&cIdToken=" + configuracao.NFCeCodigoToken.CompleteLength("0", 6, true) + "&cHashQRCode=" + cHashQrCode.ToUpper();
 
                 vConteudo.Append("<infNFeSupl>");
                 vConteudo.AppendFormat("<qrCode><![CDATA[{0}]]></qrCode>", cUrlQrCode.Trim());
@@ -541,24 +537,24 @@ namespace SyveRel.Business
 
                 if (tpEmis == "1")
                 {
-                    vasInfNFCeSupl.AppendFormat("{0}|2|{1}|{2}", nfeId, configuracao.AmbienteEmissao, configuracao.NFCeCodigoToken);
+                    parametrosQrCode.AppendFormat("{0}|2|{1}|{2}", nfeId, configuracao.AmbienteEmissao, configuracao.NFCeCodigoToken);
 
 
                     // In this form the hash input is the pipe-joined payload plus the token. The
                     // hash is then appended as the last pipe field, so the final p value is
                     // key|2|tpAmb|tokenCode|hash.
-                    var bytesConteudo = Encoding.UTF8.GetBytes(string.Format("{0}{1}", vasInfNFCeSupl.ToString(), configuracao.NFCeToken));
+                    var bytesConteudo = Encoding.UTF8.GetBytes(string.Format("{0}{1}", parametrosQrCode.ToString(), configuracao.NFCeToken));
 
                     var csp = System.Security.Cryptography.SHA1.Create();
 
-                    var cHasQrCode = Utils.Utils.ToHexadecimalString(csp.ComputeHash(bytesConteudo));
+                    var cHashQrCode = Utils.Utils.ToHexadecimalString(csp.ComputeHash(bytesConteudo));
 
-                    vasInfNFCeSupl.AppendFormat("|{0}", cHasQrCode);
+                    parametrosQrCode.AppendFormat("|{0}", cHashQrCode);
 
 
                     // Everything from '?' onward in WsConsultaNFCe is dropped, so a configured URL
                     // that carries a query string still yields base?p=payload.
-                    cUrlQrCode = string.Format("{0}?p={1}", configuracao.WsConsultaNFCe.Split('?')[0], vasInfNFCeSupl.ToString());
+                    cUrlQrCode = string.Format("{0}?p={1}", configuracao.WsConsultaNFCe.Split('?')[0], parametrosQrCode.ToString());
                 }
                 else
                 {
@@ -572,22 +568,22 @@ namespace SyveRel.Business
                     // whatever the culture, so 12.5 becomes "12.50". The last payload field is
                     // the CSC id (NFCeCodigoToken), as in the online form; the CSC itself
                     // (NFCeToken) is only appended before hashing.
-                    vasInfNFCeSupl.AppendFormat("{0}|2|{1}|{2}|{3}|{4}|{5}", nfeId, configuracao.AmbienteEmissao, dhEmi.Substring(8, 2), vNF.ToString("0.00").Replace(",", "."),
+                    parametrosQrCode.AppendFormat("{0}|2|{1}|{2}|{3}|{4}|{5}", nfeId, configuracao.AmbienteEmissao, dhEmi.Substring(8, 2), vNF.ToString("0.00").Replace(",", "."),
                         Utils.Utils.ToHexadecimalString(Encoding.UTF8.GetBytes(digVal)).ToLower(), configuracao.NFCeCodigoToken);
 
 
-                    var bytesConteudo = Encoding.UTF8.GetBytes(string.Format("{0}{1}", vasInfNFCeSupl.ToString(), configuracao.NFCeToken));
+                    var bytesConteudo = Encoding.UTF8.GetBytes(string.Format("{0}{1}", parametrosQrCode.ToString(), configuracao.NFCeToken));
 
 
 
                     var csp = System.Security.Cryptography.SHA1.Create();
 
-                    var cHasQrCode = Utils.Utils.ToHexadecimalString(csp.ComputeHash(bytesConteudo));
+                    var cHashQrCode = Utils.Utils.ToHexadecimalString(csp.ComputeHash(bytesConteudo));
 
-                    vasInfNFCeSupl.AppendFormat("|{0}", cHasQrCode);
+                    parametrosQrCode.AppendFormat("|{0}", cHashQrCode);
 
 
-                    cUrlQrCode = string.Format("{0}?p={1}", configuracao.WsConsultaNFCe.Split('?')[0], vasInfNFCeSupl.ToString());
+                    cUrlQrCode = string.Format("{0}?p={1}", configuracao.WsConsultaNFCe.Split('?')[0], parametrosQrCode.ToString());
                 }
 
                 vConteudo.Append("<infNFeSupl>");
@@ -623,10 +619,10 @@ namespace SyveRel.Business
 
                     var xchNFe = Regex.Match(xmlProtNFe, chNFePattern).Value.RemoveAllTags();
                     var xCstat = Regex.Match(xmlProtNFe, cStatPattern).Value.RemoveAllTags();
-                    var xxMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
+                    var xMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
 
 
-                    return string.Format("NFe {2} (Cod: {0}) {1}", xCstat, xxMotivo, xchNFe);
+                    return string.Format("NFe {2} (Cod: {0}) {1}", xCstat, xMotivo, xchNFe);
                 }
                 else
                 {
@@ -663,9 +659,9 @@ namespace SyveRel.Business
 
                     var xchNFe = Regex.Match(xmlProtNFe, chNFePattern).Value.RemoveAllTags();
                     var xCstat = Regex.Match(xmlProtNFe, cStatPattern).Value.RemoveAllTags();
-                    var xxMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
+                    var xMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
 
-                    return string.Format("NFe {2} (Cod: {0}) {1}", xCstat, xxMotivo, xchNFe);
+                    return string.Format("NFe {2} (Cod: {0}) {1}", xCstat, xMotivo, xchNFe);
                 }
                 else
                 {
@@ -717,10 +713,10 @@ namespace SyveRel.Business
 
                     var xchNFe = Regex.Match(xmlProtNFe, chNFePattern).Value.RemoveAllTags();
                     var xCstat = Regex.Match(xmlProtNFe, cStatPattern).Value.RemoveAllTags();
-                    var xxMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
+                    var xMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
 
 
-                    return string.Format("MDFe {2} (Cod: {0}) {1}", xCstat, xxMotivo, xchNFe);
+                    return string.Format("MDFe {2} (Cod: {0}) {1}", xCstat, xMotivo, xchNFe);
                 }
                 else
                 {
@@ -754,9 +750,9 @@ namespace SyveRel.Business
 
                     var xchNFe = Regex.Match(xmlProtNFe, chNFePattern).Value.RemoveAllTags();
                     var xCstat = Regex.Match(xmlProtNFe, cStatPattern).Value.RemoveAllTags();
-                    var xxMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
+                    var xMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
 
-                    return string.Format("MDFe {2} (Cod: {0}) {1}", xCstat, xxMotivo, xchNFe);
+                    return string.Format("MDFe {2} (Cod: {0}) {1}", xCstat, xMotivo, xchNFe);
                 }
                 else
                 {
@@ -813,9 +809,9 @@ namespace SyveRel.Business
 
                     var xchNFe = Regex.Match(xmlProtNFe, chNFePattern).Value.RemoveAllTags();
                     var xCstat = Regex.Match(xmlProtNFe, cStatPattern).Value.RemoveAllTags();
-                    var xxMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
+                    var xMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
                 
-                    return string.Format("CTe {2} (Cod: {0}) {1}", xCstat, xxMotivo, xchNFe);
+                    return string.Format("CTe {2} (Cod: {0}) {1}", xCstat, xMotivo, xchNFe);
                 }
                 else
                 {
@@ -849,9 +845,9 @@ namespace SyveRel.Business
 
                     var xchNFe = Regex.Match(xmlProtNFe, chNFePattern).Value.RemoveAllTags();
                     var xCstat = Regex.Match(xmlProtNFe, cStatPattern).Value.RemoveAllTags();
-                    var xxMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
+                    var xMotivo = Regex.Match(xmlProtNFe, xMotivoPattern).Value.RemoveAllTags();
 
-                    return string.Format("CTe {2} (Cod: {0}) {1}", xCstat, xxMotivo, xchNFe);
+                    return string.Format("CTe {2} (Cod: {0}) {1}", xCstat, xMotivo, xchNFe);
                 }
                 else
                 {
