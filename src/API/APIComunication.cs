@@ -95,8 +95,8 @@ namespace SyveRel.API
             request.Headers.Add("Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());
             WriteRequest(request, JSONHelper.Serializar(retorno));
             string responseFromServer = ReadResponse(request);
-            var nfes = JSONHelper.Desserializar<string>(responseFromServer);
-            return nfes;
+            var resposta = JSONHelper.Desserializar<string>(responseFromServer);
+            return resposta;
         }
 
         public EventosEmpresa getEventosAguardando(string empresaCNPJ)
@@ -130,8 +130,8 @@ namespace SyveRel.API
             request.Headers.Add("Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());
             WriteRequest(request, JSONHelper.Serializar(retorno));
             string responseFromServer = ReadResponse(request);
-            var nfes = JSONHelper.Desserializar<string>(responseFromServer);
-            return nfes;
+            var resposta = JSONHelper.Desserializar<string>(responseFromServer);
+            return resposta;
         }
 
         public InutilizacoesEmpresa getInutilizacoesAguardando(string empresaCNPJ)
@@ -165,8 +165,8 @@ namespace SyveRel.API
             request.Headers.Add("Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());
             WriteRequest(request, JSONHelper.Serializar(retorno));
             string responseFromServer = ReadResponse(request);
-            var nfes = JSONHelper.Desserializar<string>(responseFromServer);
-            return nfes;
+            var resposta = JSONHelper.Desserializar<string>(responseFromServer);
+            return resposta;
         }
 
         public ConsultasEmpresa getConsultasAguardando(string empresaCNPJ)
@@ -182,8 +182,8 @@ namespace SyveRel.API
             request.Headers.Add("App", Properties.Settings.Default.APIApp);
             request.Headers.Add("Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());
             string responseFromServer = ReadResponse(request);
-            var inutilizacoes = JSONHelper.Desserializar<ConsultasEmpresa>(responseFromServer);
-            return inutilizacoes;
+            var consultas = JSONHelper.Desserializar<ConsultasEmpresa>(responseFromServer);
+            return consultas;
         }
 
         public string EnviaRetornoConsulta(RetornoConsulta retorno)
@@ -200,8 +200,8 @@ namespace SyveRel.API
             request.Headers.Add("Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());
             WriteRequest(request, JSONHelper.Serializar(retorno));
             string responseFromServer = ReadResponse(request);
-            var nfes = JSONHelper.Desserializar<string>(responseFromServer);
-            return nfes;
+            var resposta = JSONHelper.Desserializar<string>(responseFromServer);
+            return resposta;
         }
 
         private string ReadResponse(HttpWebRequest req)

@@ -69,7 +69,7 @@ namespace SyveRel.Utils
         /// <summary>
         /// Inclui ou retira o programa da inicialização do Windows do usuário atual
         /// </summary>
-        public static void SetLauchAtStartup(bool iniciar)
+        public static void SetLaunchAtStartup(bool iniciar)
         {
             using (var chave = Registry.CurrentUser.CreateSubKey(ChaveInicializacao))
             {

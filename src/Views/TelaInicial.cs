@@ -54,7 +54,7 @@ namespace SyveRel.Views
                 X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
 
-                X509Certificate2Collection storecollection = (X509Certificate2Collection)store.Certificates;
+                X509Certificate2Collection storecollection = store.Certificates;
                 // The picker lists only certificates inside their validity period whose CNPJ has
                 // 14 characters; certificates whose CNPJ cannot be read are silently left out.
                 X509Certificate2Collection storecollectionvalid = storecollection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
@@ -164,12 +164,12 @@ namespace SyveRel.Views
                 // menu check.
                 if (string.IsNullOrEmpty(Properties.Settings.Default.IniciarComWindows))
                 {
-                    Utils.Utils.SetLauchAtStartup(true);
+                    Utils.Utils.SetLaunchAtStartup(true);
                 }
                 else
                 {
                     iniciarComWindowsToolStripMenuItem.Checked = Properties.Settings.Default.IniciarComWindows == "1";
-                    Utils.Utils.SetLauchAtStartup(Properties.Settings.Default.IniciarComWindows == "1");
+                    Utils.Utils.SetLaunchAtStartup(Properties.Settings.Default.IniciarComWindows == "1");
                 }
 
                 ConsoleWriteLine(msgCertificadoValido);
@@ -691,10 +691,10 @@ namespace SyveRel.Views
             {
                 var wsCom = new WebServerComunication(certificadoEmissao, configNFCe);
                                 
-                foreach (var evento in inutilizacoes.Inutilizacoes.Where(q => q.EhNFCe && q.CNPJEmissor == configNFCe.CNPJEmissor))
+                foreach (var inutilizacao in inutilizacoes.Inutilizacoes.Where(q => q.EhNFCe && q.CNPJEmissor == configNFCe.CNPJEmissor))
                 {
-                    var retornoEvento = blInutilizacao.EmitirInutilizacao(wsCom, certificadoEmissao, evento);
-                    var sucesso = blInutilizacao.EnviaRetornoInutilizacao(evento, retornoEvento);
+                    var retornoInutilizacao = blInutilizacao.EmitirInutilizacao(wsCom, certificadoEmissao, inutilizacao);
+                    var sucesso = blInutilizacao.EnviaRetornoInutilizacao(inutilizacao, retornoInutilizacao);
                     if (sucesso)
                         WorkerMessages.Add("Inutilizacação NFCe processada com sucesso");
                     else
@@ -705,10 +705,10 @@ namespace SyveRel.Views
             {
                 var wsCom = new WebServerComunication(certificadoEmissao, configNFe);
                                 
-                foreach (var evento in inutilizacoes.Inutilizacoes.Where(q => !q.EhNFCe && q.CNPJEmissor == configNFe.CNPJEmissor))
+                foreach (var inutilizacao in inutilizacoes.Inutilizacoes.Where(q => !q.EhNFCe && q.CNPJEmissor == configNFe.CNPJEmissor))
                 {
-                    var retornoEvento = blInutilizacao.EmitirInutilizacao(wsCom, certificadoEmissao, evento);
-                    var sucesso = blInutilizacao.EnviaRetornoInutilizacao(evento, retornoEvento);
+                    var retornoInutilizacao = blInutilizacao.EmitirInutilizacao(wsCom, certificadoEmissao, inutilizacao);
+                    var sucesso = blInutilizacao.EnviaRetornoInutilizacao(inutilizacao, retornoInutilizacao);
                     if (sucesso)
                         WorkerMessages.Add("Inutilizacação NFe processada com sucesso");
                     else
@@ -867,7 +867,7 @@ namespace SyveRel.Views
             // Stored as "1"/"0" text because an empty value in iniciar means the user never chose.
             Properties.Settings.Default.IniciarComWindows = iniciarComWindowsToolStripMenuItem.Checked ? "1" : "0";
             Properties.Settings.Default.Save();
-            Utils.Utils.SetLauchAtStartup(iniciarComWindowsToolStripMenuItem.Checked);
+            Utils.Utils.SetLaunchAtStartup(iniciarComWindowsToolStripMenuItem.Checked);
         }
     }
 }
