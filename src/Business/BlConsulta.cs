@@ -105,7 +105,7 @@ namespace SyveRel.Business
                 {
                     // The first call plus three retries gives at most four attempts, with no delay
                     // between them; only the last exception is logged.
-                    if (tentativas < 03)
+                    if (tentativas < 3)
                     {
                         tentativas++;
                         continue;

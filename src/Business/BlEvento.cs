@@ -144,7 +144,7 @@ namespace SyveRel.Business
                 {
                     // Up to four attempts in a row with no pause; after the last one the signed
                     // XML and response are logged so the outcome is not lost.
-                    if (tentativas < 03)
+                    if (tentativas < 3)
                     {
                         tentativas++;
                         continue;

@@ -81,7 +81,7 @@ namespace SyveRel.Business
                 {
                     // Four attempts in all with no delay; on final failure both the signed XML and
                     // the response are logged for recovery.
-                    if (tentativas < 03)
+                    if (tentativas < 3)
                     {
                         tentativas++;
                         continue;
