@@ -123,7 +123,7 @@ namespace SyveRel.Business
         }
 
         /// <summary>
-        /// Envia o retorno da Eventocao para o ERP
+        /// Envia o retorno do evento para o ERP
         /// </summary>
         /// <param name="evento"></param>
         /// <param name="retorno"></param>
